@@ -91,6 +91,11 @@ namespace eduEd25519
             return output;
         }
 
+        ~BLAKE2b()
+        {
+            Dispose(false);
+        }
+
         /// <summary>
         /// Lets the finally blocks still run if the native free raises an access violation, so the
         /// base class is always disposed.

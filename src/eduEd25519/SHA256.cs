@@ -68,6 +68,26 @@ namespace eduEd25519
             GC.KeepAlive(this);
         }
 
+        protected override unsafe byte[] HashFinal()
+        {
+            byte* unmanagedData = (byte*)NativeMethods.AllocateBuffer(32UL);
+            NativeMethods.crypto_hash_sha256_final(m_state, unmanagedData);
+
+            // The result is always exactly 32 bytes.
+            byte[] output = new byte[32];
+            IntPtr ptr = new IntPtr((void*) unmanagedData);
+            Marshal.Copy(ptr, output, 0, 32);
+
+            NativeMethods.FreeBuffer((void*) unmanagedData);
+            GC.KeepAlive(this);
+            return output;
+        }
+
+        ~SHA256()
+        {
+            Dispose(false);
+        }
+
         /// <summary>
         /// Lets the finally blocks run even if the native delete raises an access violation, so
         /// base disposal is never skipped.

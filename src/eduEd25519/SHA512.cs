@@ -68,6 +68,26 @@ namespace eduEd25519
             GC.KeepAlive(this);
         }
 
+        protected override unsafe byte[] HashFinal()
+        {
+            byte* unmanagedData = (byte*)NativeMethods.AllocateBuffer(64UL);
+            NativeMethods.crypto_hash_sha512_final(m_state, unmanagedData);
+
+            // The result is always exactly 64 bytes.
+            byte[] output = new byte[64];
+            IntPtr ptr = new IntPtr((void*) unmanagedData);
+            Marshal.Copy(ptr, output, 0, 64);
+
+            NativeMethods.FreeBuffer((void*) unmanagedData);
+            GC.KeepAlive(this);
+            return output;
+        }
+
+        ~SHA512()
+        {
+            Dispose(false);
+        }
+
         /// <summary>
         /// Lets the finally blocks run even if the native delete raises an access violation, so
         /// base disposal is never skipped.
