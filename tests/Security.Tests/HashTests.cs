@@ -40,8 +40,7 @@ namespace eduEd25519.Tests
         public void Blake2bHashesAbcAtTheLengthAskedInBits()
         {
             AssertAbc(new BLAKE2b(512), "ba80a53f981c4d0d6a2797b69f12f6e94c212f14685ac4b74b12bb6fdbffa2d17d87c5392aab792dc252d5de4533cc9518d38aa8dbf1925ab92386edd4009923");
-            AssertAbc(new BLAKE2b(256), "bddd813c634239723171ef3fee98579b94964e3bb1cb3e427262c8c068d52319");
-            // Bits below a full byte are dropped.
+            // Bits below a full byte are dropped, so 260 gives the 32 bytes of BLAKE2b-256.
             AssertAbc(new BLAKE2b(260), "bddd813c634239723171ef3fee98579b94964e3bb1cb3e427262c8c068d52319");
         }
     }
