@@ -58,7 +58,7 @@ namespace eduEd25519
         {
             get
             {
-                return "RSA-PKCS1-KeyEx";
+                return null;
             }
         }
 
