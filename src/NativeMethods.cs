@@ -52,12 +52,12 @@ internal unsafe class NativeMethods
     [DllImport("libc", EntryPoint = "malloc")]
     [MethodImpl(MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal extern static void* AllocateBuffer (ulong p0);
+    internal extern static void* AllocateBuffer (ulong size);
 
     [DllImport("libsodium")]
     [MethodImpl(MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal extern static int _crypto_sign_ed25519_detached (byte* sig, ulong* siglen_p, byte* m, ulong mlen, byte* sk, int p64);
+    internal extern static int _crypto_sign_ed25519_detached (byte* sig, ulong* siglen_p, byte* m, ulong mlen, byte* sk, int prehashed);
 
     [DllImport("libsodium")]
     [MethodImpl(MethodImplOptions.PreserveSig)]
@@ -85,7 +85,7 @@ internal unsafe class NativeMethods
     [DllImport("libc", EntryPoint = "free")]
     [MethodImpl(MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal extern static void delete (void* p0);
+    internal extern static void delete (void* ptr);
 
     /// <summary>
     /// The CRT call takes the size first and the alignment second. The alignment must be a power of
@@ -93,7 +93,7 @@ internal unsafe class NativeMethods
     /// </summary>
     [DllImport("msvcrt.dll", CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
-    internal extern static void* _aligned_malloc (ulong p0, ulong p1);
+    internal extern static void* _aligned_malloc (ulong size, ulong alignment);
 
     /// <summary>
     /// Wipes len bytes in a way the C compiler may not drop as a dead store, unlike a plain memset
@@ -107,12 +107,12 @@ internal unsafe class NativeMethods
     [DllImport("libsodium")]
     [MethodImpl(MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal extern static int _crypto_sign_ed25519_verify_detached (byte* sig, byte* m, ulong mlen, byte* pk, int p64);
+    internal extern static int _crypto_sign_ed25519_verify_detached (byte* sig, byte* m, ulong mlen, byte* pk, int prehashed);
 
     [DllImport("libc", EntryPoint = "malloc")]
     [MethodImpl(MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal extern static void* @new (ulong p0);
+    internal extern static void* @new (ulong size);
 
     [DllImport("libsodium")]
     [MethodImpl(MethodImplOptions.PreserveSig)]
@@ -140,12 +140,12 @@ internal unsafe class NativeMethods
 
     [DllImport("msvcrt.dll", CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
-    internal extern static void _aligned_free (void* p0);
+    internal extern static void _aligned_free (void* ptr);
 
     [DllImport("libc", EntryPoint = "free")]
     [MethodImpl(MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal extern static void FreeBuffer (void* p0);
+    internal extern static void FreeBuffer (void* ptr);
 }
 
 /// <summary>
