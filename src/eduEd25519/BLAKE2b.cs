@@ -22,12 +22,10 @@ namespace eduEd25519
             {
                 // Allocates 384 bytes aligned to 64. This block must be released with
                 // _aligned_free, which unsafeFree does.
-                void* state = NativeMethods._aligned_malloc(384UL, 64UL);
-
-                m_state = (crypto_generichash_blake2b_state*) state;
+                m_state = (crypto_generichash_blake2b_state*) NativeMethods._aligned_malloc(384UL, 64UL);
                 int outlen_bytes = outlen_bits >> 3;
                 m_outlen = outlen_bytes;
-                NativeMethods.crypto_generichash_blake2b_init((crypto_generichash_blake2b_state*)state, null, 0, (ulong) outlen_bytes);
+                NativeMethods.crypto_generichash_blake2b_init(m_state, null, 0, (ulong) outlen_bytes);
                 // Keeps this object reachable until the native call returns, so the finalizer
                 // cannot free m_state underneath it.
                 GC.KeepAlive(this);

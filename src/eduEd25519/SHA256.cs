@@ -17,10 +17,8 @@ namespace eduEd25519
             {
                 // The 104 bytes must cover the native SHA-256 state that init writes into. Memory
                 // from @new must be released with delete, as unsafeFree does.
-                crypto_hash_sha256_state* state = (crypto_hash_sha256_state*) NativeMethods.@new(104UL);
-
-                m_state = (crypto_hash_sha256_state*) state;
-                NativeMethods.crypto_hash_sha256_init((crypto_hash_sha256_state*)state);
+                m_state = (crypto_hash_sha256_state*) NativeMethods.@new(104UL);
+                NativeMethods.crypto_hash_sha256_init(m_state);
                 // Keeps this reachable through the native call so the finalizer cannot delete
                 // m_state mid-call.
                 GC.KeepAlive(this);

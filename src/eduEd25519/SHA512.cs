@@ -17,10 +17,8 @@ namespace eduEd25519
             {
                 // The 208 bytes must cover the native SHA-512 state that init writes into. Memory
                 // from @new must be released with delete, as unsafeFree does.
-                crypto_hash_sha512_state* state = (crypto_hash_sha512_state*) NativeMethods.@new(208UL);
-
-                m_state = (crypto_hash_sha512_state*) state;
-                NativeMethods.crypto_hash_sha512_init((crypto_hash_sha512_state*)state);
+                m_state = (crypto_hash_sha512_state*) NativeMethods.@new(208UL);
+                NativeMethods.crypto_hash_sha512_init(m_state);
                 // Holds this reachable until init returns so the finalizer cannot delete m_state
                 // during the call.
                 GC.KeepAlive(this);
